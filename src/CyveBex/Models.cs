@@ -21,3 +21,16 @@ internal sealed record InstalledAppEntry(
     string InstallLocation,
     string UninstallCommand,
     bool QuietCommandAvailable);
+
+/// <summary>
+/// One Win32_Service row as PowerShell's ConvertTo-Json gives it; any field may be missing.
+/// </summary>
+internal sealed class ServiceInventoryDto
+{
+    public string? Name { get; set; }
+    public string? DisplayName { get; set; }
+    public string? State { get; set; }
+    public string? StartMode { get; set; }
+    public string? Description { get; set; }
+    public string? PathName { get; set; }
+}

@@ -569,4 +569,182 @@ catch {
 }
 """;
     }
+
+    /// <summary>
+    /// Returns a fixed script string. It does not run anything.
+    /// </summary>
+    private static string GetUpdateHistoryScript()
+    {
+        // Lists the latest Windows Update history entries by outcome, then what is still pending.
+        // Result codes 2 and 3 are successes, 4 and 5 failures.
+        return """
+try {
+    function Write-Section($title) {
+        if ($script:sectionCount -gt 0) {
+            Write-Output ""
+        }
+        $script:sectionCount++
+        Write-Output $title
+        Write-Output ("".PadLeft($title.Length, "="))
+        Write-Output ""
+    }
+
+    $script:sectionCount = 0
+
+    $session = New-Object -ComObject Microsoft.Update.Session
+    $searcher = $session.CreateUpdateSearcher()
+    $historyCount = $searcher.GetTotalHistoryCount()
+    $history = @()
+    if ($historyCount -gt 0) {
+        $history = @($searcher.QueryHistory(0, [math]::Min($historyCount, 50)))
+    }
+
+    Write-Section "INSTALLED"
+    $installed = @($history | Where-Object { $_.ResultCode -eq 2 -or $_.ResultCode -eq 3 })
+    foreach ($entry in $installed) {
+        Write-Output ("{0:yyyy-MM-dd} | {1}" -f $entry.Date, $entry.Title)
+    }
+    if ($installed.Count -eq 0) { Write-Output "No installed updates in the recent history." }
+
+    Write-Section "FAILED"
+    $failed = @($history | Where-Object { $_.ResultCode -eq 4 -or $_.ResultCode -eq 5 })
+    foreach ($entry in $failed) {
+        Write-Output ("{0:yyyy-MM-dd} | {1} | Error: 0x{2:X8}" -f $entry.Date, $entry.Title, [int]$entry.HResult)
+    }
+    if ($failed.Count -eq 0) { Write-Output "No failed updates in the recent history." }
+
+    Write-Section "PENDING"
+    $pending = $searcher.Search("IsInstalled=0 and IsHidden=0")
+    foreach ($update in $pending.Updates) {
+        Write-Output ("Pending: {0}" -f $update.Title)
+    }
+    if ($pending.Updates.Count -eq 0) { Write-Output "No pending updates were found." }
+}
+catch {
+    Write-Output ("Update history PowerShell error: {0}" -f $_.Exception.Message)
+}
+""";
+    }
+
+    /// <summary>
+    /// Returns a fixed script string. It does not run anything.
+    /// </summary>
+    private static string GetDriverHubScript()
+    {
+        // Sorts the signed drivers into sections by device class and name. Virtual network
+        // adapters are left out, as in the health report.
+        return """
+try {
+    function Write-Section($title) {
+        if ($script:sectionCount -gt 0) {
+            Write-Output ""
+        }
+        $script:sectionCount++
+        Write-Output $title
+        Write-Output ("".PadLeft($title.Length, "="))
+        Write-Output ""
+    }
+
+    $script:sectionCount = 0
+
+    $wireless = "Wi-?Fi|Wireless|802\.11|WLAN"
+    $virtual = "Bluetooth|Virtual|WAN Miniport|VPN|Hyper-V|TAP"
+    $drivers = Get-CimInstance Win32_PnPSignedDriver | Where-Object { $_.DeviceName }
+    $sections = [ordered]@{
+        "GRAPHICS" = { $_.DeviceClass -eq "DISPLAY" }
+        "CHIPSET" = { $_.DeviceClass -eq "SYSTEM" -and $_.DeviceName -match "Chipset|PCI|SMBus|LPC|Host Bridge|Management Engine|Serial IO" }
+        "AUDIO" = { $_.DeviceClass -eq "MEDIA" }
+        "LAN" = { $_.DeviceClass -eq "NET" -and $_.DeviceName -notmatch $wireless -and $_.DeviceName -notmatch $virtual }
+        "WI-FI" = { $_.DeviceClass -eq "NET" -and $_.DeviceName -match $wireless -and $_.DeviceName -notmatch $virtual }
+    }
+
+    foreach ($section in $sections.GetEnumerator()) {
+        Write-Section $section.Key
+        $found = @($drivers | Where-Object -FilterScript $section.Value | Sort-Object DeviceName -Unique)
+        foreach ($driver in $found) {
+            Write-Output ("Device: {0} | Version: {1} | Date: {2:yyyy-MM-dd} | Provider: {3}" -f $driver.DeviceName, $driver.DriverVersion, $driver.DriverDate, $driver.DriverProviderName)
+        }
+        if ($found.Count -eq 0) { Write-Output "No drivers were reported in this section." }
+    }
+}
+catch {
+    Write-Output ("Driver Hub PowerShell error: {0}" -f $_.Exception.Message)
+}
+""";
+    }
+
+    /// <summary>
+    /// Reads the update manifest from the configured feed, else from the manifest file beside the
+    /// program. Nothing is downloaded but the manifest.
+    /// </summary>
+    private static async Task<UpdateCheckResult> CheckForAppUpdateAsync()
+    {
+        var feedUrl = AppIdentity.GetConfiguredUpdateFeedUrl();
+        var source = feedUrl ?? AppIdentity.LocalUpdateManifestPath;
+        if (feedUrl is null && !File.Exists(source))
+        {
+            return new UpdateCheckResult(false, false, "No update source is configured.",
+                $"Put a feed address in {AppIdentity.UpdateFeedUrlConfigPath} or a manifest at {AppIdentity.LocalUpdateManifestPath}.",
+                "None", string.Empty, string.Empty, string.Empty);
+        }
+
+        try
+        {
+            string json;
+            if (feedUrl is not null)
+            {
+                using var client = new HttpClient();
+                client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(AppIdentity.ProductName, AppIdentity.DisplayVersion));
+                json = await client.GetStringAsync(feedUrl);
+            }
+            else
+            {
+                json = File.ReadAllText(source);
+            }
+
+            var manifest = JsonSerializer.Deserialize<UpdateManifest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            if (!Version.TryParse(manifest?.Version, out var latestVersion))
+            {
+                return new UpdateCheckResult(false, false, "The update manifest has no readable version.", json, source, string.Empty, string.Empty, string.Empty);
+            }
+
+            var updateAvailable = latestVersion > AppIdentity.CurrentVersion;
+            var required = Version.TryParse(manifest!.MinimumSupportedVersion, out var minimumVersion) && AppIdentity.CurrentVersion < minimumVersion;
+            var headline = required
+                ? $"Update to {latestVersion} is required: version {AppIdentity.DisplayVersion} is no longer supported."
+                : updateAvailable ? $"{AppIdentity.ProductName} {latestVersion} is available." : $"{AppIdentity.ProductName} is up to date.";
+
+            return new UpdateCheckResult(true, updateAvailable, headline,
+                $"Installed version {AppIdentity.DisplayVersion}; latest version {latestVersion}, published {manifest.PublishedAt}.",
+                source, latestVersion.ToString(), manifest.DownloadUrl ?? string.Empty, manifest.ReleaseNotes ?? string.Empty);
+        }
+        catch (Exception ex)
+        {
+            return new UpdateCheckResult(false, false, "The update check failed.", ex.Message, source, string.Empty, string.Empty, string.Empty);
+        }
+    }
+
+    private static string FormatUpdateCheckResult(UpdateCheckResult result)
+    {
+        return string.Join(Environment.NewLine,
+            result.Headline,
+            result.Detail,
+            string.Empty,
+            $"Source: {result.Source}",
+            $"Latest version: {result.LatestVersion}",
+            $"Download: {result.DownloadUrl}",
+            string.Empty,
+            "Release notes:",
+            result.ReleaseNotes);
+    }
+}
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(new RepairForm());
+    }
 }
