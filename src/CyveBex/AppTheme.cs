@@ -123,8 +123,11 @@ internal static class AppTheme
         // The resource name is built from the default namespace plus the folder path, so moving or
         // renaming the asset makes this return null.
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CyveBex.Assets.raltatec-logo.png");
-        // The image is decoded before the stream is disposed at the end of the method.
-        return stream is null ? null : Image.FromStream(stream);
+        // GDI+ reads from an image's stream for as long as the image lives, so the image gets its
+        // own copy in memory; the resource stream is disposed at the end of the method.
+        var copy = new MemoryStream();
+        stream?.CopyTo(copy);
+        return stream is null ? null : Image.FromStream(copy);
     }
 
     public static Icon? LoadBrandIcon()

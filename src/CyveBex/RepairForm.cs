@@ -41,7 +41,7 @@ internal sealed partial class RepairForm
                 var viewName = backupKey.GetValue("RegistryViewName")?.ToString();
                 var keyPath = backupKey.GetValue("RegistryKeyPath")?.ToString() ?? string.Empty;
                 var valueName = backupKey.GetValue("RegistryValueName")?.ToString() ?? string.Empty;
-                var command = backupKey.GetValue("Command")?.ToString() ?? string.Empty;
+                var command = backupKey.GetValue("Command", null, RegistryValueOptions.DoNotExpandEnvironmentNames)?.ToString() ?? string.Empty;
 
                 // If the saved hive or view names don't parse, the hive falls back to CurrentUser
                 // and the view to the 64-bit registry. A backup written with an unreadable hive is
@@ -53,7 +53,7 @@ internal sealed partial class RepairForm
                 // CreateSubKey rebuilds the original key path if it was removed while the item was
                 // off, so the value always has somewhere to go.
                 using var key = baseKey.CreateSubKey(keyPath);
-                key?.SetValue(valueName, command, RegistryValueKind.String);
+                key?.SetValue(valueName, command, backupKey.GetValueKind("Command"));
 
                 // The backup is removed only after the value has been written back. If the restore
                 // throws first, the backup stays for another try.
@@ -92,7 +92,7 @@ internal sealed partial class RepairForm
 
             // The command is read before anything is written. An empty or vanished value throws
             // here, leaving the registry untouched and no backup behind.
-            var command = key.GetValue(item.RegistryValueName)?.ToString();
+            var command = key.GetValue(item.RegistryValueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames)?.ToString();
             if (string.IsNullOrWhiteSpace(command))
             {
                 throw new InvalidOperationException("Windows no longer reports a startup command for this item.");
@@ -106,7 +106,7 @@ internal sealed partial class RepairForm
             var backupKeyName = Guid.NewGuid().ToString("N");
             using var backupKey = backupRoot?.CreateSubKey(backupKeyName);
             backupKey?.SetValue("DisplayName", item.DisplayName);
-            backupKey?.SetValue("Command", command);
+            backupKey?.SetValue("Command", command, key.GetValueKind(item.RegistryValueName) == RegistryValueKind.ExpandString ? RegistryValueKind.ExpandString : RegistryValueKind.String);
             backupKey?.SetValue("Scope", item.Scope);
             backupKey?.SetValue("EntryKind", item.EntryKind);
             backupKey?.SetValue("RegistryHiveName", item.RegistryHiveName);
