@@ -22,7 +22,7 @@ internal static class AppTheme
     {
         // The right margin spaces buttons that sit side by side in a flow layout, and AutoSize
         // lets the padding grow the button around its text.
-        var button = new Button
+        return new Button
         {
             Text = text,
             AutoSize = true,
@@ -34,8 +34,6 @@ internal static class AppTheme
             Cursor = Cursors.Hand,
             Margin = new Padding(0, 0, 8, 0)
         };
-
-        return button;
     }
 
     public static RichTextBox CreateReadOnlyBox()

@@ -192,9 +192,8 @@ internal sealed partial class RepairForm
 
         File.Delete(tempDiskFile);
 
-        // 64.0 is diskBlockSize in megabytes. Change both together or the disk rates go wrong.
-        var diskWriteMbPerSecond = 64.0 / Math.Max(0.1, diskWriteStopwatch.Elapsed.TotalSeconds);
-        var diskReadMbPerSecond = 64.0 / Math.Max(0.1, diskReadStopwatch.Elapsed.TotalSeconds);
+        var diskWriteMbPerSecond = diskBlockSize / (1024.0 * 1024.0) / Math.Max(0.1, diskWriteStopwatch.Elapsed.TotalSeconds);
+        var diskReadMbPerSecond = diskBlockSize / (1024.0 * 1024.0) / Math.Max(0.1, diskReadStopwatch.Elapsed.TotalSeconds);
         // The score is in millions of operations per second, e.g. 16,000,000 ops/s shows as 16.00.
         var cpuScore = cpuOpsPerSecond / 1_000_000.0;
 
